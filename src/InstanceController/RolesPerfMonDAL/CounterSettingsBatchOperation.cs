@@ -1,0 +1,69 @@
+using System;
+using System.Data.Services.Client;
+using System.Linq;
+
+namespace InstanceController.RolesPerfMonDAL
+{
+    public static class CounterSettingsBatchOperation
+    {
+        private const int MaxEntityCount = 101;
+
+        public static int AddBatchInsertEntityItem(Object newItem, CounterSettingsDataServiceContext ctx)
+        {
+            if (ctx.Entities.Contains(ctx.GetEntityDescriptor(newItem))) return -1;
+
+            var count = ctx.Entities.Count;
+
+            if (count < MaxEntityCount)
+            {
+                ctx.AddObject(AzureTableInitialization.CounterSettingsTableName, newItem);
+                count++;
+            }
+            return count;
+        }
+
+        public static int AddBatchUpdateEntityItem(Object itemToUpdate, CounterSettingsDataServiceContext ctx)
+        {
+            if (ctx.Entities.Contains(ctx.GetEntityDescriptor(itemToUpdate))) return -1;
+
+            var count = ctx.Entities.Count;
+
+            if (count < MaxEntityCount)
+            {
+                ctx.UpdateObject(itemToUpdate);
+                count++;
+            }
+
+            return count;
+        }
+
+        public static int AddBatchDeleteEntityItem(Object itemToDelete, CounterSettingsDataServiceContext ctx)
+        {
+            if (ctx.Entities.Contains(ctx.GetEntityDescriptor(itemToDelete))) return -1;
+
+            var count = ctx.Entities.Count;
+
+            if (count < MaxEntityCount)
+            {
+                ctx.DeleteObject(itemToDelete);
+                count++;
+            }
+            return count;
+        }
+
+        public static bool SaveBatch(CounterSettingsDataServiceContext ctx)
+        {
+            var iRet = true;
+            var count = ctx.Entities.Count;
+            if (count == 0) return false;
+
+            var response = ctx.SaveChanges(SaveChangesOptions.Batch);
+            if (response.BatchStatusCode != (int)System.Net.HttpStatusCode.Accepted)
+            {
+                iRet = false;
+            }
+            return iRet;
+        }
+
+    }
+}
