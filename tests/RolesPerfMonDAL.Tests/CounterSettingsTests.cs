@@ -1,0 +1,69 @@
+using System.IO;
+using System.Linq;
+using System.Runtime.Serialization.Formatters.Binary;
+using InstanceController.RolesPerfMonDAL;
+using Xunit;
+
+namespace RolesPerfMonDAL.Tests
+{
+    public class CounterSettingsTests
+    {
+        private static CounterSettingsDataModel Model(string partition, string row, int pollingInterval)
+        {
+            return new CounterSettingsDataModel(partition, row) { CounterName = @"\Processor(_Total)\% Processor Time", PollingInterval = pollingInterval };
+        }
+
+        private static string[] Rows(string partition)
+        {
+            return CounterSettingsDataMethods.ReadCounterSettingsDataModelRows(partition).Select(m => m.RowKey + ":" + m.PollingInterval).ToArray();
+        }
+
+        [Fact]
+        public void SerializationKeepsEveryProperty()
+        {
+            var model = new CounterSettingsDataModel("role", "cpu")
+            {
+                CounterName = "cpu", PollingInterval = 1, IncThreshold = 2, DecThreshold = 3, PaddingSeconds = 4, PriorityLevel = 5,
+                LongInterval = 6, ShortInterval = 7, FastAttack = 8, SpinUpDelay = 9, Timestamp = new System.DateTime(2012, 1, 2)
+            };
+            var stream = new MemoryStream();
+            new BinaryFormatter().Serialize(stream, model);
+            stream.Position = 0;
+            var copy = new BinaryFormatter().Deserialize(stream);
+
+            foreach (var property in typeof(CounterSettingsDataModel).GetProperties())
+                Assert.Equal(property.GetValue(model, null), property.GetValue(copy, null));
+        }
+
+        [Fact]
+        public void SettingsAreSavedReadUpdatedAndDeleted()
+        {
+            TableServiceFixture.Start();
+            string partition = TableServiceFixture.NewPartition(), other = TableServiceFixture.NewPartition();
+            Assert.False(CounterSettingsDataMethods.SaveCounterSettings(null));
+            Assert.True(CounterSettingsDataMethods.SaveCounterSettings(Model(partition, "a", 5)));
+            Assert.True(CounterSettingsDataMethods.SaveCounterSettings(Model(partition, "b", 6)));
+            Assert.True(CounterSettingsDataMethods.SaveCounterSettings(Model(other, "a", 7)));
+            Assert.Equal(@"\Processor(_Total)\% Processor Time", CounterSettingsDataMethods.Read(partition, "a").CounterName);
+            Assert.Equal(new[] { "a:5", "b:6" }, Rows(partition));
+
+            Assert.True(CounterSettingsDataMethods.UpdateCounterSettings(Model(partition, "a", 15), true));
+            var read = CounterSettingsDataMethods.Read(partition, "b");
+            read.PollingInterval = 16;
+            Assert.True(CounterSettingsDataMethods.UpdateCounterSettings(read, false));
+            Assert.True(CounterSettingsDataMethods.UpdateCounterSettings(Model(partition, "c", 17), true));
+            Assert.True(CounterSettingsDataMethods.UpdateCounterSettings(Model(partition, "d", 18), false));
+            Assert.Equal(new[] { "a:15", "b:16", "c:17", "d:18" }, Rows(partition));
+
+            Assert.True(CounterSettingsDataMethods.DeleteCounterSettings(Model(partition, "a", 0), false, false));
+            Assert.True(CounterSettingsDataMethods.DeleteCounterSettings(Model(partition, "b", 0), true, false));
+            Assert.False(CounterSettingsDataMethods.DeleteCounterSettings(Model(partition, "b", 0), true, false));
+            Assert.False(CounterSettingsDataMethods.DeleteCounterSettings(Model(partition, "b", 0), false, false));
+            Assert.Equal(new[] { "c:17", "d:18" }, Rows(partition));
+
+            var all = new CounterSettingsDataSource().Read().Select(m => m.PartitionKey + m.RowKey).ToList();
+            Assert.Contains(partition + "c", all);
+            Assert.Contains(other + "a", all);
+        }
+    }
+}
