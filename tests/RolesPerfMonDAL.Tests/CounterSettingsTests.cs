@@ -65,5 +65,48 @@ namespace RolesPerfMonDAL.Tests
             Assert.Contains(partition + "c", all);
             Assert.Contains(other + "a", all);
         }
+
+        [Fact]
+        public void BatchesInsertUpdateAndDelete()
+        {
+            TableServiceFixture.Start();
+            var partition = TableServiceFixture.NewPartition();
+            var inserts = new CounterSettingsDataSource();
+            Assert.False(inserts.CommitBatch());
+            Assert.Equal(1, inserts.AddInsertToBatch(Model(partition, "a", 1)));
+            Assert.Equal(2, inserts.AddInsertToBatch(Model(partition, "b", 2)));
+            inserts.AddInsertToBatch(Model(partition, "c", 3));
+            Assert.True(inserts.CommitBatch());
+            Assert.Equal(new[] { "a:1", "b:2", "c:3" }, Rows(partition));
+
+            var changes = new CounterSettingsDataSource(true);
+            var changed = changes.Read(partition, "a");
+            changed.PollingInterval = 10;
+            Assert.Equal(1, changes.AddUpdateToBatch(changed));
+            Assert.Equal(2, changes.AddDeleteToBatch(changes.Read(partition, "b")));
+            Assert.True(changes.CommitBatch());
+            Assert.Equal(new[] { "a:10", "c:3" }, Rows(partition));
+        }
+
+        [Fact]
+        public void PartitionGroupDeletionCountsItsRows()
+        {
+            TableServiceFixture.Start();
+            string small = TableServiceFixture.NewPartition(), large = TableServiceFixture.NewPartition(), kept = TableServiceFixture.NewPartition();
+            var source = new CounterSettingsDataSource();
+            source.AddInsertToBatch(Model(small, "a", 1));
+            source.AddInsertToBatch(Model(kept, "a", 1));
+            for (var i = 0; i < 99; i++) source.AddInsertToBatch(Model(large, "r" + i, i));
+            Assert.True(source.CommitBatch());
+            Assert.True(CounterSettingsDataMethods.SaveCounterSettings(Model(large, "r99", 99)));
+            Assert.True(CounterSettingsDataMethods.SaveCounterSettings(Model(large, "r100", 100)));
+
+            Assert.True(CounterSettingsDataMethods.DeleteCounterSettings(Model(small, "x", 0), true, true));
+            Assert.Empty(Rows(small));
+            Assert.Equal(101, new CounterSettingsDataSource(true).DeletePartitionGroupUnconditional(Model(large, "x", 0)));
+            Assert.Empty(Rows(large));
+            Assert.Equal(new[] { "a:1" }, Rows(kept));
+            Assert.Equal(-1, source.DeletePartitionGroupUnconditional(null));
+        }
     }
 }

@@ -30,6 +30,7 @@ namespace InstanceController.RolesPerfMonDAL
 
             if (count < MaxEntityCount)
             {
+                ctx.AttachTo(AzureTableInitialization.CounterSettingsTableName, itemToUpdate, "*");
                 ctx.UpdateObject(itemToUpdate);
                 count++;
             }
@@ -45,6 +46,7 @@ namespace InstanceController.RolesPerfMonDAL
 
             if (count < MaxEntityCount)
             {
+                ctx.AttachTo(AzureTableInitialization.CounterSettingsTableName, itemToDelete, "*");
                 ctx.DeleteObject(itemToDelete);
                 count++;
             }

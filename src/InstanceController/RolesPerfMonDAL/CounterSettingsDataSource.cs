@@ -229,6 +229,7 @@ namespace InstanceController.RolesPerfMonDAL
             {
                 return iRet;
             }
+            iRet = 0;
 
             _projectDataServiceContext.MergeOption = MergeOption.OverwriteChanges;
 
