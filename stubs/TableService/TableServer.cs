@@ -38,8 +38,13 @@ namespace TableService
         {
             public int Status;
             public string ETag;
-            public string Location;
             public XElement Body;
+
+            // a created resource is found at its entry's id
+            public string Location
+            {
+                get { return Status == 201 ? (string)Body.Element(Atom + "id") : null; }
+            }
         }
 
         public static void Main(string[] args)
@@ -112,7 +117,7 @@ namespace TableService
                 var table = Properties(body).Element(D + "TableName").Value;
                 if (_tables.ContainsKey(table)) return new Reply { Status = 409 };
                 _tables[table] = new SortedDictionary<string, Entity>(StringComparer.Ordinal);
-                return new Reply { Status = 201, Location = _baseAddress + TableLink(table), Body = TableEntry(table) };
+                return new Reply { Status = 201, Body = TableEntry(table) };
             }
 
             SortedDictionary<string, Entity> rows;
@@ -124,7 +129,7 @@ namespace TableService
                 key = Key(entity.Properties);
                 if (rows.ContainsKey(key)) return new Reply { Status = 409 };
                 rows[key] = entity;
-                return new Reply { Status = 201, ETag = entity.ETag, Location = _baseAddress + name + "(" + key + ")", Body = Entry(name, entity) };
+                return new Reply { Status = 201, ETag = entity.ETag, Body = Entry(name, entity) };
             }
             if (key == "" && method == "GET")
             {
@@ -236,12 +241,7 @@ namespace TableService
 
         private XElement TableEntry(string table)
         {
-            return Entry(TableLink(table), new XElement(M + "properties", new XElement(D + "TableName", table)));
-        }
-
-        private static string TableLink(string table)
-        {
-            return "Tables('" + table.Replace("'", "''") + "')";
+            return Entry("Tables('" + table.Replace("'", "''") + "')", new XElement(M + "properties", new XElement(D + "TableName", table)));
         }
 
         private XElement Entry(string link, XElement properties, params object[] attributes)

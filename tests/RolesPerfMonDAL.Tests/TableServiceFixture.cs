@@ -13,25 +13,24 @@ namespace RolesPerfMonDAL.Tests
     internal static class TableServiceFixture
     {
         public const string Setting = "DataConnectionString";
-        private static readonly Lazy<string> Endpoint = new Lazy<string>(() =>
+        private static readonly Lazy<TableServer> Service = new Lazy<TableServer>(() =>
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             var port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            new TableServer(port).Start();
-            var endpoint = "http://127.0.0.1:" + port + "/devstoreaccount1";
-            Environment.SetEnvironmentVariable(Setting, "TableEndpoint=" + endpoint);
-            return endpoint;
+            var service = new TableServer(port);
+            service.Start();
+            Environment.SetEnvironmentVariable(Setting, "TableEndpoint=http://127.0.0.1:" + port + "/devstoreaccount1");
+            return service;
         });
 
-        public static string Start()
+        public static void Start()
         {
             AzureTableInitialization.IsCloudApplication = true;
             AzureTableInitialization.SetAzureTableContextDefaults(Setting, "ignored");
-            var endpoint = Endpoint.Value;
+            Assert.NotNull(Service.Value);
             Assert.True(AzureTableInitialization.InitializeTables());
-            return endpoint;
         }
 
         public static string NewPartition()
