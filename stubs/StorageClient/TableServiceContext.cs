@@ -44,10 +44,10 @@ namespace Microsoft.WindowsAzure.StorageClient
             _query = query;
         }
 
-        // The rows are materialized, as a data-service response can be enumerated only once.
+        // The rows are retrieved lazily: each enumeration runs the query again.
         public IEnumerable<TElement> Execute()
         {
-            return _query.ToList();
+            return _query.AsEnumerable();
         }
     }
 

@@ -42,10 +42,12 @@ namespace RolesPerfMonDAL.Tests
             string partition = TableServiceFixture.NewPartition(), other = TableServiceFixture.NewPartition();
             Assert.False(CounterSettingsDataMethods.SaveCounterSettings(null));
             Assert.True(CounterSettingsDataMethods.SaveCounterSettings(Model(partition, "a", 5)));
+            Assert.ThrowsAny<System.Exception>(() => CounterSettingsDataMethods.SaveCounterSettings(Model(partition, "a", 5)));
             Assert.True(CounterSettingsDataMethods.SaveCounterSettings(Model(partition, "b", 6)));
             Assert.True(CounterSettingsDataMethods.SaveCounterSettings(Model(other, "a", 7)));
             Assert.Equal(@"\Processor(_Total)\% Processor Time", CounterSettingsDataMethods.Read(partition, "a").CounterName);
             Assert.Equal(new[] { "a:5", "b:6" }, Rows(partition));
+            Assert.Null(CounterSettingsDataMethods.Read(partition, "c"));
 
             Assert.True(CounterSettingsDataMethods.UpdateCounterSettings(Model(partition, "a", 15), true));
             var read = CounterSettingsDataMethods.Read(partition, "b");
@@ -79,12 +81,11 @@ namespace RolesPerfMonDAL.Tests
             Assert.True(inserts.CommitBatch());
             Assert.Equal(new[] { "a:1", "b:2", "c:3" }, Rows(partition));
 
-            var changes = new CounterSettingsDataSource(true);
-            var changed = changes.Read(partition, "a");
+            var changed = inserts.Read(partition, "a");
             changed.PollingInterval = 10;
-            Assert.Equal(1, changes.AddUpdateToBatch(changed));
-            Assert.Equal(2, changes.AddDeleteToBatch(changes.Read(partition, "b")));
-            Assert.True(changes.CommitBatch());
+            Assert.Equal(1, inserts.AddUpdateToBatch(changed));
+            Assert.Equal(2, inserts.AddDeleteToBatch(inserts.Read(partition, "b")));
+            Assert.True(inserts.CommitBatch());
             Assert.Equal(new[] { "a:10", "c:3" }, Rows(partition));
         }
 
@@ -96,8 +97,10 @@ namespace RolesPerfMonDAL.Tests
             var source = new CounterSettingsDataSource();
             source.AddInsertToBatch(Model(small, "a", 1));
             source.AddInsertToBatch(Model(kept, "a", 1));
-            for (var i = 0; i < 99; i++) source.AddInsertToBatch(Model(large, "r" + i, i));
+            for (var i = 0; i < 98; i++) source.AddInsertToBatch(Model(large, "r" + i, i));
+            Assert.Equal(100, source.AddInsertToBatch(Model(large, "r98", 98)));
             Assert.True(source.CommitBatch());
+            Assert.True(CounterSettingsDataMethods.SaveCounterSettings(Model(large, "r98", 98)));
             Assert.True(CounterSettingsDataMethods.SaveCounterSettings(Model(large, "r99", 99)));
             Assert.True(CounterSettingsDataMethods.SaveCounterSettings(Model(large, "r100", 100)));
 

@@ -6,7 +6,7 @@ namespace InstanceController.RolesPerfMonDAL
 {
     public static class CounterSettingsBatchOperation
     {
-        private const int MaxEntityCount = 101;
+        private const int MaxEntityCount = 100;
 
         public static int AddBatchInsertEntityItem(Object newItem, CounterSettingsDataServiceContext ctx)
         {
@@ -60,6 +60,7 @@ namespace InstanceController.RolesPerfMonDAL
             if (count == 0) return false;
 
             var response = ctx.SaveChanges(SaveChangesOptions.Batch);
+            foreach (var entity in ctx.Entities.ToList()) ctx.Detach(entity.Entity);
             if (response.BatchStatusCode != (int)System.Net.HttpStatusCode.Accepted)
             {
                 iRet = false;

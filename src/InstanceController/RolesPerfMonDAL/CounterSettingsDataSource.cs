@@ -60,9 +60,17 @@ namespace InstanceController.RolesPerfMonDAL
         {
             if (newItem == null) return false;
 
-            _projectDataServiceContext.AddObject(AzureTableInitialization.CounterSettingsTableName, newItem);
-            _projectDataServiceContext.SaveChanges();
-            _projectDataServiceContext.Detach(newItem);
+            try
+            {
+                _projectDataServiceContext.AddObject(AzureTableInitialization.CounterSettingsTableName, newItem);
+                _projectDataServiceContext.SaveChanges();
+                _projectDataServiceContext.Detach(newItem);
+            }
+            catch (Exception)
+            {
+                _projectDataServiceContext.Detach(newItem);
+                throw;
+            }
 
             return true;
         }
@@ -124,8 +132,7 @@ namespace InstanceController.RolesPerfMonDAL
             }
             catch (Exception)
             {
-                result = _projectDataServiceContext.CounterSettingsTable
-                    .Where(c => c.PartitionKey == partitionKey).FirstOrDefault();
+                result = null;
             }
             return result;
         }
@@ -245,7 +252,7 @@ namespace InstanceController.RolesPerfMonDAL
                 var query = (CloudTableQuery<CounterSettingsDataModel>)results.AsTableServiceQuery();
                 var execute = query.Execute();
 
-                var dataModels = execute.Take(100);
+                var dataModels = execute.Take(100).ToList();
                 if (dataModels.Count() == 0)
                 {
                     // no more rows.
