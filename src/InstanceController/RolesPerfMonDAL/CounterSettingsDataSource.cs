@@ -64,12 +64,10 @@ namespace InstanceController.RolesPerfMonDAL
             {
                 _projectDataServiceContext.AddObject(AzureTableInitialization.CounterSettingsTableName, newItem);
                 _projectDataServiceContext.SaveChanges();
-                _projectDataServiceContext.Detach(newItem);
             }
-            catch (Exception)
+            finally
             {
                 _projectDataServiceContext.Detach(newItem);
-                throw;
             }
 
             return true;
