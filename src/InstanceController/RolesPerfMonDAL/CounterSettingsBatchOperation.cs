@@ -55,7 +55,7 @@ namespace InstanceController.RolesPerfMonDAL
 
         public static bool SaveBatch(CounterSettingsDataServiceContext ctx)
         {
-            var iRet = true;
+            var bRet = true;
             var count = ctx.Entities.Count;
             if (count == 0) return false;
 
@@ -63,9 +63,9 @@ namespace InstanceController.RolesPerfMonDAL
             foreach (var entity in ctx.Entities.ToList()) ctx.Detach(entity.Entity);
             if (response.BatchStatusCode != (int)System.Net.HttpStatusCode.Accepted)
             {
-                iRet = false;
+                bRet = false;
             }
-            return iRet;
+            return bRet;
         }
 
     }

@@ -59,12 +59,12 @@ namespace InstanceController.RolesPerfMonDAL
 
         public CounterSettingsDataModel(SerializationInfo info, StreamingContext ctxt)
         {
-            var i = info.GetEnumerator();
-            while(i.MoveNext())
+            var enumerator = info.GetEnumerator();
+            while(enumerator.MoveNext())
             {
-                var fred = i.Current;
-                var fi = GetType().GetProperty(fred.Name);
-                fi.SetValue(this, fred.Value, null);
+                var entry = enumerator.Current;
+                var property = GetType().GetProperty(entry.Name);
+                property.SetValue(this, entry.Value, null);
             }
         }
 

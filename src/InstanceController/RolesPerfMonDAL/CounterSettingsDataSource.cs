@@ -32,9 +32,9 @@ namespace InstanceController.RolesPerfMonDAL
 
         #region Batch Operations
 
-        public int AddInsertToBatch(Object newItems)
+        public int AddInsertToBatch(Object newItem)
         {
-            return CounterSettingsBatchOperation.AddBatchInsertEntityItem(newItems, _projectDataServiceContext);
+            return CounterSettingsBatchOperation.AddBatchInsertEntityItem(newItem, _projectDataServiceContext);
         }
 
         public int AddUpdateToBatch(Object itemToUpdate)
