@@ -49,8 +49,7 @@ namespace InstanceController.RolesPerfMonDAL
                     throw new System.NullReferenceException("The azure DataConnectionString is missing or there is no table name given. Additionally the DataConnectionString must match your service configuration.");
                 }
 
-                var account = GetAccount();
-                account.CreateCloudTableClient().CreateTableIfNotExist(CounterSettingsTableName);
+                GetAccount().CreateCloudTableClient().CreateTableIfNotExist(CounterSettingsTableName);
 
                 return true;
             }
@@ -77,8 +76,7 @@ namespace InstanceController.RolesPerfMonDAL
                     throw new System.NullReferenceException("The azure DataConnectionString is missing or there is no table name given. Additionally the DataConnectionString must match your service configuration.");
                 }
 
-                var account = GetAccount();
-                account.CreateCloudTableClient().CreateTableIfNotExist(CounterSettingsTableName);
+                GetAccount().CreateCloudTableClient().CreateTableIfNotExist(CounterSettingsTableName);
 
                 return true;
             }
@@ -108,8 +106,7 @@ namespace InstanceController.RolesPerfMonDAL
             var account = GetAccount();
             if (account == null) return false;
 
-            var bRet = account.CreateCloudTableClient().DeleteTableIfExist(azureTableName);
-            return bRet;
+            return account.CreateCloudTableClient().DeleteTableIfExist(azureTableName);
         }
 
         public static List<string> GetListOfAzureTables()

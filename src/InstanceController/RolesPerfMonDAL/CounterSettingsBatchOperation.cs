@@ -56,8 +56,7 @@ namespace InstanceController.RolesPerfMonDAL
         public static bool SaveBatch(CounterSettingsDataServiceContext ctx)
         {
             var bRet = true;
-            var count = ctx.Entities.Count;
-            if (count == 0) return false;
+            if (ctx.Entities.Count == 0) return false;
 
             var response = ctx.SaveChanges(SaveChangesOptions.Batch);
             foreach (var entity in ctx.Entities.ToList()) ctx.Detach(entity.Entity);

@@ -87,10 +87,7 @@ namespace InstanceController.RolesPerfMonDAL
                 return null;
             }
 
-            var query = (CloudTableQuery<CounterSettingsDataModel>)results.AsTableServiceQuery();
-            var execute = query.Execute();
-
-            return (IEnumerable<CounterSettingsDataModel>)execute;
+            return results.AsTableServiceQuery().Execute();
         }
 
         public IEnumerable<CounterSettingsDataModel> Read(string partitionKey)
@@ -108,10 +105,7 @@ namespace InstanceController.RolesPerfMonDAL
             {
                 return null;
             }
-            var query = (CloudTableQuery<CounterSettingsDataModel>)results.AsTableServiceQuery();
-            var execute = query.Execute();
-
-            return (IEnumerable<CounterSettingsDataModel>)execute;
+            return results.AsTableServiceQuery().Execute();
         }
 
         public CounterSettingsDataModel Read(string partitionKey, string rowKey)
@@ -247,10 +241,7 @@ namespace InstanceController.RolesPerfMonDAL
                 // grab the next group of 100 in the specific partition.
                 var  results = from c in _projectDataServiceContext.CounterSettingsTable where c.PartitionKey == partitionKey select c;
 
-                var query = (CloudTableQuery<CounterSettingsDataModel>)results.AsTableServiceQuery();
-                var execute = query.Execute();
-
-                var dataModels = execute.Take(100).ToList();
+                var dataModels = results.AsTableServiceQuery().Execute().Take(100).ToList();
                 if (dataModels.Count() == 0)
                 {
                     // no more rows.
