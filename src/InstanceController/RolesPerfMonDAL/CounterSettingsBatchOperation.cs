@@ -6,7 +6,7 @@ namespace InstanceController.RolesPerfMonDAL
 {
     public static class CounterSettingsBatchOperation
     {
-        private const int MaxEntityCount = 100;
+        internal const int MaxEntityCount = 100;
 
         public static int AddBatchInsertEntityItem(Object newItem, CounterSettingsDataServiceContext ctx)
         {

@@ -241,7 +241,7 @@ namespace InstanceController.RolesPerfMonDAL
                 // grab the next group of 100 in the specific partition.
                 var  results = from c in _projectDataServiceContext.CounterSettingsTable where c.PartitionKey == partitionKey select c;
 
-                var dataModels = results.AsTableServiceQuery().Execute().Take(100).ToList();
+                var dataModels = results.AsTableServiceQuery().Execute().Take(CounterSettingsBatchOperation.MaxEntityCount).ToList();
                 if (dataModels.Count() == 0)
                 {
                     // no more rows.
@@ -259,7 +259,7 @@ namespace InstanceController.RolesPerfMonDAL
 
                 iRet += dataModels.Count();
                 
-                if (dataModels.Count() < 100)
+                if (dataModels.Count() < CounterSettingsBatchOperation.MaxEntityCount)
                 {
                     // final partial batch saved.
                     break;
